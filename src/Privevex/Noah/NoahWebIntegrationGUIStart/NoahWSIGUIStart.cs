@@ -2,7 +2,7 @@ namespace Privevex.Noah.NoahWebIntegrationGUIStart
 {
     using PRIVEVEX.Noah.CommonUtil;
     using Privevex.Noah.NoahAPI;
-    using Privevex.Noah.NoahDataInterfaces.WSIGUIStart;
+    using NoahAPI = Privevex.Noah.NoahAPI;
     using System;
     using System.Linq;
     using System.Net;
