@@ -108,7 +108,7 @@ namespace Privevex.Noah.NoahAPI
         /// </summary>
         public int SetPatientByPatientGUID(Guid patientGuid)
         {
-            return SetPatient(Patients().FirstOrDefault(p => (Guid)p.Attribute("guid") == patientGuid));
+            return SetPatient(PatientByGuid(patientGuid));
         }
 
         public Guid? GetCurrentPatientID()
@@ -121,8 +121,7 @@ namespace Privevex.Noah.NoahAPI
         /// </summary>
         public bool StartsGUI()
         {
-            var current = GetCurrentPatientID();
-            var patient = Patients().FirstOrDefault(p => (Guid)p.Attribute("guid") == current);
+            var patient = PatientByGuid(GetCurrentPatientID());
             Console.WriteLine("Noah window opened, current patient: {0}",
                 patient == null ? "none" : patient.Attribute("firstName").Value + " " + patient.Attribute("lastName").Value);
             return NoahServer.Use(state => state.Running = true);
@@ -145,6 +144,11 @@ namespace Privevex.Noah.NoahAPI
                 throw new InvalidOperationException("Not connected to the Noah server");
             }
             return _data.Elements("patient");
+        }
+
+        private XElement PatientByGuid(Guid? patientGuid)
+        {
+            return Patients().FirstOrDefault(p => (Guid)p.Attribute("guid") == patientGuid);
         }
 
         private int SetPatient(XElement patient)
