@@ -54,10 +54,11 @@ namespace Privevex.Noah.NoahAPI
         {
             lock (States)
             {
+                var path = DataPath;
                 State state;
-                if (!States.TryGetValue(DataPath, out state))
+                if (!States.TryGetValue(path, out state))
                 {
-                    States[DataPath] = state = new State();
+                    States[path] = state = new State();
                 }
                 return action(state);
             }

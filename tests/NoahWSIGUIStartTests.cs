@@ -5,7 +5,6 @@ namespace NoahWebIntegrationGUIStart.Tests
     using System.Reflection;
     using System.ServiceModel;
     using System.ServiceModel.Channels;
-    using System.ServiceModel.Description;
     using System.ServiceModel.Dispatcher;
     using System.Threading;
     using Privevex.Noah.NoahAPI;
