@@ -48,6 +48,7 @@ namespace NoahWebIntegrationGUIStart.Tests
             Assert.Equal(new[] { "#7f000001", "localhost" }, parsed.GetSubjectAlternativeNames().Cast<System.Collections.IList>().Select(name => name[1].ToString()));
             Assert.Equal(new[] { KeyPurposeID.IdKPServerAuth.Id }, parsed.GetExtendedKeyUsage().Cast<object>().Select(usage => usage.ToString()));
             parsed.Verify(parsed.GetPublicKey());
+            Assert.Equal("CN=NOAH-PLAIN", CertificateUtil.CreateSelfSignedCertificate("NOAH-PLAIN", null, null).Subject);
         }
 
         [Fact]

@@ -7,6 +7,9 @@ namespace NoahWebIntegrationGUIStart.Tests
     using System.ServiceModel.Channels;
     using System.ServiceModel.Dispatcher;
     using System.Threading;
+    using log4net.Appender;
+    using log4net.Config;
+    using log4net.Core;
     using Privevex.Noah.NoahAPI;
     using Privevex.Noah.NoahWebIntegrationGUIStart;
     using Xunit;
@@ -128,6 +131,8 @@ namespace NoahWebIntegrationGUIStart.Tests
         [Fact]
         public void WithoutTheNoahServerTheOperationsGiveEmptyResults()
         {
+            var logged = new MemoryAppender();
+            BasicConfigurator.Configure(logged);
             Environment.SetEnvironmentVariable("NOAH_DATA", _data + ".missing");
             Assert.Null(Call(() => _service.GetPatientByFirstLastName("Mia", "Dahl")).Bespids);
             Assert.Null(Call(() => _service.SetPatientByBESPID("B-70")).BackEndSystemPatientId);
@@ -136,6 +141,7 @@ namespace NoahWebIntegrationGUIStart.Tests
             Assert.Null(Call(() => _service.SetPatientByPatientGUIDAndStartsGUI(Mia)).PatientGuid);
             Assert.Equal("", Call(() => _service.GetAppInstanceID()).AppInstanceId);
             Assert.Null(Call(() => _service.GetCurrentPatientID()).PatientGuid);
+            Assert.Contains(logged.GetEvents(), e => e.Level == Level.Error && e.RenderedMessage.StartsWith("NoahWSIGUIStart.GetNoahClientConnection"));
         }
 
         [Fact]
@@ -167,7 +173,7 @@ namespace NoahWebIntegrationGUIStart.Tests
                 inspector.BeforeSendReply(ref reply, null);
             }
             Assert.Equal("*", http.Headers["Access-Control-Allow-Origin"]);
-            Assert.Equal("GET,OPTIONS", http.Headers["Access-Control-Request-Method"]);
+            Assert.Equal("GET,OPTIONS", http.Headers["Access-Control-Allow-Methods"]);
             Assert.Equal("Content-Type", http.Headers["Access-Control-Allow-Headers"]);
         }
     }

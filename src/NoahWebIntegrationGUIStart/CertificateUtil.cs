@@ -74,6 +74,11 @@ namespace NoahWebIntegrationGUIStart
         /// <returns>A X.509 certificate that can be used for localhost HTTPS, for Encrypting File System and for Server Authentication.</returns>
         public static X509Certificate2 CreateSelfSignedCertificate(string subjectName, GeneralName[] subjectAlternativeNames, KeyPurposeID[] usages)
         {
+            // A plain common name, as documented, becomes "CN=..."; a name given in "CN=..." form is kept.
+            if (!subjectName.Contains("="))
+            {
+                subjectName = "CN=" + subjectName;
+            }
             // Issuer equals subject and the same key pair signs the certificate, which is what
             // makes it self-signed.
             string issuerName = subjectName;
@@ -146,8 +151,8 @@ namespace NoahWebIntegrationGUIStart
             // Setup the issuer name
             X509Name issuerDN = new X509Name(issuerName);
 
-            // X509Name parses its string as a distinguished name, so subjectName must already be
-            // in "CN=..." form or the constructor throws.
+            // X509Name parses its string as a distinguished name, which CreateSelfSignedCertificate
+            // has put in "CN=..." form.
             certificateGenerator.SetIssuerDN(issuerDN);
 
             // Setup the subject name

@@ -12,10 +12,12 @@ namespace NoahWebIntegrationGUIStart
                 EventLog.CreateEventSource(strMyApp, "Application");
             }
 
-            // Each call creates a new EventLog and does not dispose it.
-            EventLog NewLog = new EventLog();
-            NewLog.Source = strMyApp;
-            NewLog.WriteEntry(strEvent, EventLogEntryType.Information);
+            // Each call creates a new EventLog and disposes it after the write.
+            using (EventLog NewLog = new EventLog())
+            {
+                NewLog.Source = strMyApp;
+                NewLog.WriteEntry(strEvent, EventLogEntryType.Information);
+            }
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Privevex.Noah.NoahWebIntegrationGUIStart
             var headers = new Dictionary<string, string>
             {
                 {"Access-Control-Allow-Origin", "*"},
-                {"Access-Control-Request-Method", "GET,OPTIONS"},
+                {"Access-Control-Allow-Methods", "GET,OPTIONS"},
                 {"Access-Control-Allow-Headers", "Content-Type"}
             };
 

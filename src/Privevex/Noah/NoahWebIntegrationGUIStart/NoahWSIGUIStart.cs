@@ -398,6 +398,10 @@ namespace Privevex.Noah.NoahWebIntegrationGUIStart
                         // 2 min timeout
                         var interval = 2 * 60 * 1000;
 
+                        if (_Timer != null)
+                        {
+                            _Timer.Dispose();
+                        }
                         _Timer = new System.Timers.Timer(interval) { AutoReset = false };
                         _Timer.Elapsed += _Timer_Elapsed;
                         _Timer.Start();
@@ -420,17 +424,17 @@ namespace Privevex.Noah.NoahWebIntegrationGUIStart
                 catch (Exception ex)
                 {
                     var userLoginEx = ex as NoahUserLoginException;
-                    if (userLoginEx != null && log.IsDebugEnabled &&
+                    if (userLoginEx != null &&
                         userLoginEx.NoahError == (int)NoahError.UserPressedCancelServicePassword)
                     {
                         if (log.IsDebugEnabled)
                         {
                             log.DebugFormat("NoahWSIGUIStart.GetNoahClientConnection: Login canecelled");
                         }
-                        else
-                        {
-                            log.Error("NoahWSIGUIStart.GetNoahClientConnection: ", ex);
-                        }
+                    }
+                    else
+                    {
+                        log.Error("NoahWSIGUIStart.GetNoahClientConnection: ", ex);
                     }
 
                     _NoahClient = null;

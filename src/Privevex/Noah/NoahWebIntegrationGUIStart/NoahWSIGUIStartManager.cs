@@ -25,7 +25,7 @@ namespace Privevex.Noah.NoahWebIntegrationGUIStart
         {
             get
             {
-                return Path.GetFileName(Assembly.GetExecutingAssembly().Location + ".config");
+                return Assembly.GetExecutingAssembly().Location + ".config";
             }
         }
         
