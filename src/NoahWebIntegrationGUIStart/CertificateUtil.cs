@@ -274,8 +274,7 @@ namespace NoahWebIntegrationGUIStart
             store.Save(stream, password.ToCharArray(), random);
             // PersistKeySet keeps the private key after this object is released, which the later
             // store install and HTTP binding need; Exportable allows the key to be exported again.
-            var convertedCertificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(stream.ToArray(), password, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
-            return convertedCertificate;
+            return new X509Certificate2(stream.ToArray(), password, X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
         }
 
         /// <summary>
